@@ -401,7 +401,7 @@ namespace DALNEMEX.MVM.ViewModel
 
                     // When the stored start time is from another day than the server date, the
                     // start time is moved to that date.
-                    if(StartTime.Day != CurrentDate.Day)
+                    if(StartTime.Date != CurrentDate.Date)
                     {
                         StartTime = CurrentDate;
                     }
@@ -534,7 +534,7 @@ namespace DALNEMEX.MVM.ViewModel
                         StartTimer();
                     }
                     MessageBox.Show(
-                        $"The current time is 11:58 PM. The timer will stop to avoid issues crossing midnight (12:00 AM). Please start a new session after midnight.",
+                        $"The current time is 11:50 PM. The timer will stop to avoid issues crossing midnight (12:00 AM). Please start a new session after midnight.",
                         "Midnight Warning",
                         MessageBoxButton.OK,
                         MessageBoxImage.Warning,
@@ -823,7 +823,7 @@ namespace DALNEMEX.MVM.ViewModel
                         totalWorkTime += workingTime;
                     }
 
-                    return totalWorkTime.ToString(@"hh\:mm\:ss");
+                    return totalWorkTime.ToString();
 
                 }
                 return "00:00:00";
@@ -848,7 +848,7 @@ namespace DALNEMEX.MVM.ViewModel
                     totalWorkTime += workingTime;
                 }
 
-                var FormattedWorkingTime = totalWorkTime.ToString(@"hh\:mm\:ss");
+                var FormattedWorkingTime = totalWorkTime.ToString();
                 Console.WriteLine("sadsa fetch TotalWorkMinutes: "+ FormattedWorkingTime);
                 return FormattedWorkingTime;
             }
@@ -1016,7 +1016,7 @@ namespace DALNEMEX.MVM.ViewModel
                     totalTime += parsed;
                 }
 
-                combinedTimeAllDays = totalTime.ToString(@"hh\:mm\:ss");
+                combinedTimeAllDays = totalTime.ToString();
 
                 localData.TotalWorkTime = combinedTimeAllDays;
 
@@ -1122,7 +1122,7 @@ namespace DALNEMEX.MVM.ViewModel
                         continue;
                     }
 
-                    if (UserOnlineData.DaysWorkHours.TryGetValue(dateKey, out var existingDay))
+                    if (UserOnlineData?.DaysWorkHours?.TryGetValue(dateKey, out var existingDay) == true)
                     {
                         TimeSpan localWorkTime = TimeSpan.Parse(existingDay.WorkingTime);
                         // if the Global time is less than the local time then save the local time instead
