@@ -330,11 +330,14 @@ namespace DALNEMEX.MVM.ViewModel
                     TimerDisplay = "Loading...";
 
 
-                    // Prior time is loaded only once per view model, so later restarts keep
-                    // counting from the in-memory total.
-                    if (!isLoadingDone)
+                    // Prior time is loaded once per view model, so later restarts keep counting from
+                    // the in-memory total, and again when the date has changed since, so a new day
+                    // starts from that day's own time.
+                    DateTime onlineTime = await GetOnlineTime();
+                    if (!isLoadingDone || onlineTime.Date != CurrentDate.Date)
                     {
-                        CurrentDate = await GetOnlineTime();
+                        CurrentDate = onlineTime;
+                        _localSessionElapsedTime = TimeSpan.Zero;
                         await LoadLastSession();
                     }
 
@@ -352,7 +355,7 @@ namespace DALNEMEX.MVM.ViewModel
                         var body = new
                         {
                             current_location = "float",
-                            current_date_time = CurrentDateTime.AddHours(-3).ToString("yyyy-MM-dd HH:mm:ss")
+                            current_date_time = CurrentDateTime.ToString("yyyy-MM-dd HH:mm:ss")
                         };
 
                         var content = new StringContent(
@@ -385,6 +388,7 @@ namespace DALNEMEX.MVM.ViewModel
                     StartButtonState = "Stop";
                     StartButtonColor = "#ff0066";
                     _timer.Start(); // Start the timer
+                    _hasShownIdleMessage = false;
                     _idleCheckTimer.Start();
                     saveDataOnlocalMachineTimer.Start(); // Start saving data
                     BackUpTimerOnMachineTimer.Start();
@@ -438,7 +442,7 @@ namespace DALNEMEX.MVM.ViewModel
         private void IdleCheckTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             // Fires once per idle spell. The flag keeps the 10-second checks from opening more
-            // dialogs and is cleared only when the user answers Yes.
+            // dialogs and is cleared when the user answers Yes or a new session starts.
             if (IdleTimeDetector.GetIdleTime().TotalMinutes >= 5 && !_hasShownIdleMessage)
             {
                 _hasShownIdleMessage = true;
@@ -976,16 +980,8 @@ namespace DALNEMEX.MVM.ViewModel
 
 
                 //Update the existing day entry
-                TimeSpan TodayDateWorkingTime = TimeSpan.Zero;
-
-
-                /// TodayDateWorkingTime in local file will be equal to the '_localSessionElapsedTime' in the timer if and only if the file exists and date is the same as today.
-                /// if the file exists and the date is not today, the 'TodayDateWorkingTime' variable will be equal to zero
-                /// we will create a new file and set the 'TodayDateWorkingTime' to zero
-                if ( File.Exists(jsonFilePath) && localData.DaysWorkHours.ContainsKey(dateKey))
-                {
-                    TodayDateWorkingTime = _localSessionElapsedTime;
-                }
+                // Today's working time is the session's elapsed time, also on the day's first save.
+                TimeSpan TodayDateWorkingTime = _localSessionElapsedTime;
 
                 string workingTime = TodayDateWorkingTime.ToString(@"hh\:mm\:ss");
 
