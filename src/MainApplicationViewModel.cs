@@ -171,7 +171,7 @@ namespace DALNEMEX.MVM.ViewModel
 
 
             LoggedEmail = "Logged in as: " + App.CurrentUserEmail;
-            NotificationTimer = (int)DALNEMEX.Properties.Settings.Default.NotificationTimer;
+            NotificationTimer = DALNEMEX.Properties.Settings.Default.NotificationTimer;
             _localSessionElapsedTime = TimeSpan.Zero;
             TimerDisplay = "00:00:00";
             if (DebugMode)
@@ -648,9 +648,9 @@ namespace DALNEMEX.MVM.ViewModel
             {
                 // A day counts as present in the cloud only if its Date field is a non-empty
                 // string. A null result is treated as empty.
-                if (((await ((ChildQuery)_firebaseClient
+                if (((await _firebaseClient
                     .Child("Users").Child(formattedEmail).Child("DaysWorkHours")
-                    .Child(dateKey).Child("Date"))
+                    .Child(dateKey).Child("Date")
                     .OnceSingleAsync<string>())?? "").Length >0 )
                 {
                     DoesDayDateExistOnCloud = true;
@@ -692,10 +692,6 @@ namespace DALNEMEX.MVM.ViewModel
             {
                 try
                 {
-                    var query = _firebaseClient
-                    .Child("Users").Child(formattedEmail);
-
-
                     // A missing cloud value is read as 00:00:00, so the session starts from zero.
                     String firebaseTime = await _firebaseClient
                     .Child("Users").Child(formattedEmail).Child("DaysWorkHours")
@@ -981,9 +977,7 @@ namespace DALNEMEX.MVM.ViewModel
 
                 //Update the existing day entry
                 // Today's working time is the session's elapsed time, also on the day's first save.
-                TimeSpan TodayDateWorkingTime = _localSessionElapsedTime;
-
-                string workingTime = TodayDateWorkingTime.ToString(@"hh\:mm\:ss");
+                string workingTime = _localSessionElapsedTime.ToString(@"hh\:mm\:ss");
 
 
                 // Overwrites today's entry on every save. The dictionary key and the Date field
@@ -999,8 +993,6 @@ namespace DALNEMEX.MVM.ViewModel
 
                 /// Adding working hours to all the days working time
 
-                string combinedTimeAllDays = "";
-
                 // The total is recomputed from all stored days on every save, so TotalWorkTime
                 // always equals the sum of the WorkingTime entries.
                 TimeSpan totalTime = TimeSpan.Zero;
@@ -1012,9 +1004,7 @@ namespace DALNEMEX.MVM.ViewModel
                     totalTime += parsed;
                 }
 
-                combinedTimeAllDays = totalTime.ToString();
-
-                localData.TotalWorkTime = combinedTimeAllDays;
+                localData.TotalWorkTime = totalTime.ToString();
 
                 // Save to JSON file
                 string encryptedData = CryptoHelper.Encrypt(JsonConvert.SerializeObject(localData));
