@@ -155,7 +155,7 @@ namespace DALNEMEX.MVM.ViewModel
         #region new features
         private System.Timers.Timer saveDataOnlocalMachineTimer;
         private System.Timers.Timer BackUpTimerOnMachineTimer;
-        private System.Timers.Timer TokenRefereshTimer;
+        private System.Timers.Timer TokenRefreshTimer;
         #endregion
         public DateTime CurrentDate;
         public DateTime StartTime;
@@ -225,8 +225,8 @@ namespace DALNEMEX.MVM.ViewModel
 
 
             // 55 minutes keeps the token refreshed inside its usual one-hour lifetime.
-            TokenRefereshTimer = new System.Timers.Timer(3300000); // 55 minutes
-            TokenRefereshTimer.Elapsed += TokenCheckTimer_Elapsed; // Attach your timeout event handler
+            TokenRefreshTimer = new System.Timers.Timer(3300000); // 55 minutes
+            TokenRefreshTimer.Elapsed += TokenCheckTimer_Elapsed; // Attach your timeout event handler
 
             // Start sync task in background
             _ = SyncWithFirebase();
@@ -392,7 +392,7 @@ namespace DALNEMEX.MVM.ViewModel
                     _idleCheckTimer.Start();
                     saveDataOnlocalMachineTimer.Start(); // Start saving data
                     BackUpTimerOnMachineTimer.Start();
-                    TokenRefereshTimer.Start();
+                    TokenRefreshTimer.Start();
                     
                     isTimerStarted = true;
 
@@ -665,9 +665,9 @@ namespace DALNEMEX.MVM.ViewModel
 
                 if (File.Exists(jsonFilePath))
                 {
-                    String decrptedText = CryptoHelper.Decrypt(File.ReadAllText(jsonFilePath));
-                    localData = JsonConvert.DeserializeObject<LocalWorkHoursData>(decrptedText);
-                    Console.WriteLine(decrptedText);
+                    String decryptedText = CryptoHelper.Decrypt(File.ReadAllText(jsonFilePath));
+                    localData = JsonConvert.DeserializeObject<LocalWorkHoursData>(decryptedText);
+                    Console.WriteLine(decryptedText);
 
                     // A file written for another account is ignored, and the session starts from
                     // zero.
@@ -709,7 +709,7 @@ namespace DALNEMEX.MVM.ViewModel
             }
 
         }
-        private async Task UploadWorkHours(TimeSpan timex)
+        private async Task UploadWorkHours(TimeSpan elapsedTime)
         {
             // Without a token or an email, nothing is uploaded and a warning is shown.
             if (string.IsNullOrEmpty(App.FirebaseAuthToken) || string.IsNullOrEmpty(App.CurrentUserEmail))
@@ -744,7 +744,7 @@ namespace DALNEMEX.MVM.ViewModel
 
                 // Read before the patch, so the total written holds the cloud days as they were
                 // before today's update.
-                string TimeTotalNow = await GetTotalWorkMinutes();
+                string TimeTotalNow = await GetTotalWorkTime();
 
                 var query = _firebaseClient
                 .Child("Users").Child(formattedEmail);
@@ -799,7 +799,7 @@ namespace DALNEMEX.MVM.ViewModel
             }
         }
 
-        public async Task<string> GetTotalWorkMinutes()
+        public async Task<string> GetTotalWorkTime()
         {
             if (string.IsNullOrEmpty(App.CurrentUserEmail))
             {
@@ -917,8 +917,8 @@ namespace DALNEMEX.MVM.ViewModel
                 {
                     try
                     {
-                        String decrptedText = CryptoHelper.Decrypt(File.ReadAllText(jsonFilePath));
-                        localData = JsonConvert.DeserializeObject<LocalWorkHoursData>(decrptedText);
+                        String decryptedText = CryptoHelper.Decrypt(File.ReadAllText(jsonFilePath));
+                        localData = JsonConvert.DeserializeObject<LocalWorkHoursData>(decryptedText);
                         // A file from another account is replaced with an empty record for the
                         // current user.
                         if (localData.Email != App.CurrentUserEmail)
@@ -1059,7 +1059,7 @@ namespace DALNEMEX.MVM.ViewModel
 
                 // This total is computed from the cloud days when online, and from the local file
                 // when offline.
-                string globalTotalHours = await GetTotalWorkMinutes();
+                string globalTotalHours = await GetTotalWorkTime();
 
                 TimeSpan localTotalHours = TimeSpan.Parse(localData.TotalWorkTime);
                 TimeSpan FirebaseTotalHours = TimeSpan.Parse(globalTotalHours);
@@ -1110,9 +1110,9 @@ namespace DALNEMEX.MVM.ViewModel
 
                     if (UserOnlineData?.DaysWorkHours?.TryGetValue(dateKey, out var existingDay) == true)
                     {
-                        TimeSpan localWorkTime = TimeSpan.Parse(existingDay.WorkingTime);
+                        TimeSpan globalWorkTime = TimeSpan.Parse(existingDay.WorkingTime);
                         // if the Global time is less than the local time then save the local time instead
-                        if (declaredWorkTime > localWorkTime)
+                        if (declaredWorkTime > globalWorkTime)
                         {
                             await firebaseRef
                                 .Child("DaysWorkHours")
@@ -1168,11 +1168,11 @@ namespace DALNEMEX.MVM.ViewModel
                 // Step 3: Append created "Timer" file the temp variable to it from the '_localSessionElapsedTime' variable
                 string filePath = Path.Combine(baseDirectory, txtFilename);
                 // Same start-plus-elapsed derivation as the local save, used for the backup line.
-                string hours = StartTime
+                string endTime = StartTime
                     .AddHours(timer.Hours)
                     .AddMinutes(timer.Minutes)
                     .AddSeconds(timer.Seconds).ToString("hh:mm:ss tt");
-                string logEntryencrypted = CryptoHelper.Encrypt($"Date: {CurrentDate.ToString("yyyy-MM-dd")} Timer: {timer:hh\\:mm\\:ss} Started: {StartTime.ToString("hh:mm:ss tt")} Ended: {hours}");
+                string logEntryencrypted = CryptoHelper.Encrypt($"Date: {CurrentDate.ToString("yyyy-MM-dd")} Timer: {timer:hh\\:mm\\:ss} Started: {StartTime.ToString("hh:mm:ss tt")} Ended: {endTime}");
                 // Each entry is encrypted separately and written on its own line, so the file only
                 // ever grows.
                 File.AppendAllText(filePath, System.Environment.NewLine + logEntryencrypted);
