@@ -152,11 +152,9 @@ namespace DALNEMEX.MVM.ViewModel
         public RelayCommand ShowPanel2Command { get; set; }
         public RelayCommand Logout { get; set; }
 
-        #region new features
         private System.Timers.Timer saveDataOnlocalMachineTimer;
         private System.Timers.Timer BackUpTimerOnMachineTimer;
         private System.Timers.Timer TokenRefreshTimer;
-        #endregion
         public DateTime CurrentDate;
         public DateTime StartTime;
         public MainApplicationViewModel(FirebaseAuthClient authClient, INavigationService navigationService)
